@@ -158,6 +158,10 @@ namespace STOPEPPlugin
 
         public bool SupplementData(PEPData pd)
         {
+            if (!Enabled())
+            {
+                return false;
+            }
             // If the tags are not there, don't bother trying to upload them.
             string currentAccessMethod = pd.Tag1;
             int currentNumUses = int.Parse(pd.Tag2);
