@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.Web.Administration;
 
 namespace STOPEPPlugin
@@ -26,13 +27,8 @@ namespace STOPEPPlugin
                     {
                         continue;
                     }
-                    webSites = webSites + site.Name + @": ";
-                    for (int i = 0; i < site.Bindings.Count; i++)
-                    {
-                        Binding binding = site.Bindings[i];
-                        webSites = webSites + (i > 0 ? @", " : "") + binding.Protocol + " " + binding.BindingInformation;
-                    }
-                    webSites = webSites + @"; ";
+                    webSites = webSites + site.Name + @": "
+                        + string.Join(@", ", site.Bindings.Select(binding => binding.Protocol + " " + binding.BindingInformation)) + @"; ";
                 }
             }
             return webSites;
