@@ -67,6 +67,7 @@ namespace STOPEPPlugin
                     }
                     StoSettings.Close();
                 }
+                stoKey.Close();
             }
             if (stoAppId == "")
             {
@@ -113,6 +114,7 @@ namespace STOPEPPlugin
                 stoSettings.Flush();
                 stoSettings.Close();
                 File.SetAttributes(filePath, FileAttributes.Hidden);
+                stoKey.Close();
             }
         }
 
@@ -153,13 +155,15 @@ namespace STOPEPPlugin
         }
 
         /// <summary>
-        /// Format the Timberline Office version so it can be compared by numbers
+        /// Format the Timberline Office version so it can be compared by numbers; a suite (Acc, DM or Est) before it is skipped
         /// </summary>
-        /// <param name="stoVersion">ie. "09.07.06.260 (x86)"</param>
+        /// <param name="stoVersion">ie. "09.07.06.260 (x86)" or "Acc 09.07.06.260"</param>
         /// <returns>ie. "009007006"</returns>
         private static string FormatVersion(string stoVersion)
         {
             char[] splitchar = { '.' };
+            string suite = GetSuite(stoVersion);
+            stoVersion = stoVersion.Substring(stoVersion.IndexOf(suite) + suite.Length).TrimStart();
             if (stoVersion.IndexOf(" ") > 0)
             {
                 stoVersion = stoVersion.Substring(0, stoVersion.IndexOf(" "));

@@ -65,6 +65,7 @@ namespace STOPEPPlugin
                     }
                     StoSettings.Close();
                 }
+                stoKey.Close();
             }
             if (stoAppId == "")
             {
@@ -91,7 +92,7 @@ namespace STOPEPPlugin
             _stoEstFullCDVersion = lite.GetProductVersion("Timberline Office", stoAppInfo.SuiteVersion, "EST_APP_EXTENDED");
             if (string.IsNullOrEmpty(_stoEstFullCDVersion))
             {
-                _stoEstFullCDVersion = lite.GetProductVersion("Timberline Office", stoAppInfo.SuiteVersion, "EST_APP_STANDARD");
+                _stoEstFullCDVersion = lite.GetProductVersion("Timberline Office", stoAppInfo.SuiteVersion, "EST_APP_STANDARD") ?? string.Empty;
             }
             return _stoEstFullCDVersion;
         }
@@ -149,7 +150,7 @@ namespace STOPEPPlugin
             }
 
             // Client Version
-            pd.CustomEnvironmentFields.Add("Version", stoAppInfo.AccountingFullCDVersion);
+            pd.CustomEnvironmentFields.Add("Version", _stoEstFullCDVersion);
             // Install type
             pd.CustomEnvironmentFields.Add("InstallType", mode);
             CommonMethods.GetWebSiteAndBrowserInfo(pd);
@@ -190,6 +191,7 @@ namespace STOPEPPlugin
                 stoSettings.Flush();
                 stoSettings.Close();
                 File.SetAttributes(filePath, FileAttributes.Hidden);
+                stoKey.Close();
             }
         }
 

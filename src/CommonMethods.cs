@@ -111,6 +111,7 @@ namespace STOPEPPlugin
             //  Rule 2: Else if HKCU doesn't have values and it HKLM has values use it
             if (webBrowserKeyUser == null || webBrowserKeyUser.SubKeyCount == 0)
             {
+                webBrowserKeyUser?.Close();
                 webBrowserKeyUser = Registry.LocalMachine.OpenSubKey(BROWSER_KEY);
             }
 
@@ -121,7 +122,7 @@ namespace STOPEPPlugin
                 {
                     // Determine Default Browser from Application Value
                     case BrowserCheckType.Default:
-                        webBrowserValue = webBrowserKeyUser.GetValue("").ToString();
+                        webBrowserValue = webBrowserKeyUser.GetValue("", "").ToString();
                         break;
                     // Determine List of Installed Browsers 
                     case BrowserCheckType.Installed:
@@ -129,22 +130,31 @@ namespace STOPEPPlugin
                         {
                             string openCommandValue = keyName + @"\shell\open\command";
                             RegistryKey openKey = webBrowserKeyUser.OpenSubKey(openCommandValue);
+                            if (openKey == null)
+                            {
+                                continue;
+                            }
                             string browserPath = openKey.GetValue("").ToString();
+                            openKey.Close();
                             browserPath = browserPath.Replace("\"", "");
                             FileVersionInfo fi = FileVersionInfo.GetVersionInfo(browserPath);
-                            webBrowserValue = webBrowserValue + keyName + @": " + fi.FileVersion.ToString() + @"; ";
+                            webBrowserValue = webBrowserValue + keyName + @": " + fi.FileVersion + @"; ";
                         }
                         break;
                     default:
                         break;
                 }
             }
+            webBrowserKeyUser?.Close();
             return webBrowserValue;
         }
 
         private static bool IsWebServerRunning(string url)
         {
-            return (GetFromUrl(url) != null);
+            using (HttpWebResponse response = GetFromUrl(url))
+            {
+                return (response != null);
+            }
         }
 
         private static string GetWebServerType(string url)
@@ -155,6 +165,7 @@ namespace STOPEPPlugin
             if (response != null)
             {
                 server = response.Server;
+                response.Close();
             }
             return server;
         }

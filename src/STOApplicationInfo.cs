@@ -35,7 +35,9 @@ namespace STOPEPPlugin
             {
                 return string.Empty;
             }
-            return stoKey.GetValue(name, "").ToString();
+            string value = stoKey.GetValue(name, "").ToString();
+            stoKey.Close();
+            return value;
         }
 
         /// <summary>

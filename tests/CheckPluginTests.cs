@@ -51,6 +51,7 @@ namespace STOPEPPlugin.Tests
 
             Assert.Equal("STO CheckEstimating", pd.Tag1);
             Assert.Equal("100200", pd.CustomEnvironmentFields["ClientId"]);
+            Assert.Equal("Est 09.07.06.120", pd.CustomEnvironmentFields["Version"]);
             Assert.Equal("Server", pd.CustomEnvironmentFields["InstallType"]);
 
             plugin.PostUploadCallback("UPLOAD_OK");
@@ -98,6 +99,15 @@ namespace STOPEPPlugin.Tests
             Supplement(plugin, true);
             plugin.PostUploadCallback("UPLOAD_OK");
             Assert.Contains("CurrentSTOEstimatingVersion=Est 09.07.06.100", File.ReadAllLines(install.Local + "STOEstPEP.ini"));
+        }
+
+        [Fact]
+        public void CheckEstimatingReportsNothingWhereEstimatingIsNotInstalled()
+        {
+            new TimberlineInstall();
+            Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Sage\ProductManifest\Timberline Office\9.7", true).DeleteValue("EST_APP_EXTENDED");
+
+            Supplement(new CheckEstimatingPlugin(), false);
         }
 
         [Fact]
@@ -197,6 +207,10 @@ namespace STOPEPPlugin.Tests
 
             Assert.Equal("firefox.exe", pd.CustomEnvironmentFields["DefaultWebBrowser"]);
             Assert.Equal("firefox.exe: 1.0.0.0; ", pd.CustomEnvironmentFields["InstalledWebBrowsers"]);
+
+            // a user's browsers with no default one
+            Registry.CurrentUser.OpenSubKey(browsers, true).DeleteValue("");
+            Assert.Equal("", Supplement(new CheckAccountingPlugin(), true).CustomEnvironmentFields["DefaultWebBrowser"]);
         }
 
         #endregion
