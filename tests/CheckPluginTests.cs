@@ -104,8 +104,7 @@ namespace STOPEPPlugin.Tests
         [Fact]
         public void CheckEstimatingReportsNothingWhereEstimatingIsNotInstalled()
         {
-            new TimberlineInstall();
-            Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Sage\ProductManifest\Timberline Office\9.7", true).DeleteValue("EST_APP_EXTENDED");
+            new TimberlineInstall().SetManifestVersion("EST_APP_EXTENDED", "");
 
             Supplement(new CheckEstimatingPlugin(), false);
         }
