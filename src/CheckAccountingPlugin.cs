@@ -48,9 +48,9 @@ namespace STOPEPPlugin
                 }								
                 if (File.Exists(filePath))
                 {
-                    StreamReader StoSettings = new StreamReader(filePath);
+                    StreamReader stoSettings = new StreamReader(filePath);
                     string stoSettingLine;
-                    while ((stoSettingLine = StoSettings.ReadLine()) != null)
+                    while ((stoSettingLine = stoSettings.ReadLine()) != null)
                     {
                         if (stoSettingLine.StartsWith(Resources.STOAppId))
                         {
@@ -65,7 +65,7 @@ namespace STOPEPPlugin
                             stoActgVersion = stoSettingLine.Replace(Resources.CurrentSTOAccountingVersion + "=", "");
                         }                        
                     }
-                    StoSettings.Close();
+                    stoSettings.Close();
                 }
                 stoKey.Close();
             }
@@ -107,8 +107,7 @@ namespace STOPEPPlugin
                     }					
                 }
                 StreamWriter stoSettings = new StreamWriter(filePath, false);
-                string str = Resources.CurrentSTOAccountingVersion + "=" + stoActgVersion;
-                stoSettings.WriteLine(str);
+                stoSettings.WriteLine(Resources.CurrentSTOAccountingVersion + "=" + stoActgVersion);
                 stoSettings.WriteLine(Resources.STOAppId + "=" + stoAppId);
                 stoSettings.WriteLine(Resources.TargetURL + "=" + targetURL);
                 stoSettings.Flush();
@@ -121,7 +120,7 @@ namespace STOPEPPlugin
         /// <summary>
         /// Compare the current Timberline Office registry version to the version reported by Timberline Office
         /// </summary>
-        /// <returns>true if the versions are the same, false if they are different
+        /// <returns>true if the versions are the same, false if they are different</returns>
         public bool CompareSTOVersions()
         {
             string stoAppInfoVersion = stoAppInfo.GetSTOVersion();
@@ -137,7 +136,7 @@ namespace STOPEPPlugin
             }
             bool hasUpdate = stoAppInfoVersion.Contains(Resources.UpdateString);
             bool registryHasUpdate = stoVersion.Contains(Resources.UpdateString);
-            if (hasUpdate && registryHasUpdate != false)
+            if (hasUpdate && registryHasUpdate)
             {
                 string stoUpdateVersion = stoAppInfoVersion.Substring(stoAppInfoVersion.IndexOf(Resources.UpdateString) + 7);
                 string regUpdateVersion = stoVersion.Substring(stoVersion.IndexOf(Resources.UpdateString) + 7);
@@ -202,13 +201,12 @@ namespace STOPEPPlugin
         }
 
         /// <summary>
-        /// Get the STO version from the registry (this is the version that was last used to pass the from Timberline Office)
+        /// Get the STO version from the registry (this is the version that was last reported from Timberline Office)
         /// </summary>
         /// <returns>STO version ie. Acc 09.07.06.260</returns>
         private string GetSTORegistryVersion()
         {
-            string stoVersion = stoActgVersion;
-            return stoVersion;
+            return stoActgVersion;
         }
         #endregion
         #region IPEPWSPluginInterface Members

@@ -46,9 +46,9 @@ namespace STOPEPPlugin
                 }					
                 if (File.Exists(filePath))
                 {
-                    StreamReader StoSettings = new StreamReader(filePath);
+                    StreamReader stoSettings = new StreamReader(filePath);
                     string stoSettingLine;
-                    while ((stoSettingLine = StoSettings.ReadLine()) != null)
+                    while ((stoSettingLine = stoSettings.ReadLine()) != null)
                     {
                         if (stoSettingLine.StartsWith(Resources.STOAppId))
                         {
@@ -63,7 +63,7 @@ namespace STOPEPPlugin
                             stoEstVersion = stoSettingLine.Replace(Resources.CurrentSTOEstimatingVersion + "=", "");
                         }                        
                     }
-                    StoSettings.Close();
+                    stoSettings.Close();
                 }
                 stoKey.Close();
             }
@@ -81,8 +81,7 @@ namespace STOPEPPlugin
 		
         private bool CompareEstVersions()
         {
-            bool match = (GetEstVersion() == GetEstRegistryVersion());
-            return match;
+            return (GetEstVersion() == GetEstRegistryVersion());
         }
 
         private string GetEstVersion()
@@ -184,8 +183,7 @@ namespace STOPEPPlugin
                     }					
                 }
                 StreamWriter stoSettings = new StreamWriter(filePath, false);
-                string str = Resources.CurrentSTOEstimatingVersion + "=" + stoEstVersion;
-                stoSettings.WriteLine(str);
+                stoSettings.WriteLine(Resources.CurrentSTOEstimatingVersion + "=" + stoEstVersion);
                 stoSettings.WriteLine(Resources.STOAppId + "=" + stoAppId);
                 stoSettings.WriteLine(Resources.TargetURL + "=" + targetURL);
                 stoSettings.Flush();
