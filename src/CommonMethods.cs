@@ -19,7 +19,6 @@ namespace STOPEPPlugin
 
 #if CODE_ANALYSIS
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Reliability", "CA2020:PreventBehaviorChangeDueToSizeChanges")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Reliability", "CA2020:PreventBehaviorChangeDueToSizeChanges")]
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Interoperability", "CA1416:DllImportValidator")]
 #endif
         [DllImport("kernel32.dll", EntryPoint = "FreeLibrary")]
@@ -28,11 +27,10 @@ namespace STOPEPPlugin
         public static bool GetCustomerOptOut()
         {
             string optOut = XPref.XPREF_PEP_EVALUATE;
-            string temp = tsxCore.GetPreference(tsxCore.PrefLocation.TSPREF_USER, XPref.XPREF_TSPREF, XPref.XPREF_PEP_OPT_OUT);
-            if (!String.IsNullOrEmpty(temp))
+            string preference = tsxCore.GetPreference(tsxCore.PrefLocation.TSPREF_USER, XPref.XPREF_TSPREF, XPref.XPREF_PEP_OPT_OUT);
+            if (!String.IsNullOrEmpty(preference))
             {
-                temp = temp.Trim();
-                optOut = temp;
+                optOut = preference.Trim();
             }
             return (optOut == XPref.XPREF_PEP_DECLINE);
         }
@@ -60,18 +58,16 @@ namespace STOPEPPlugin
             pd.CustomEnvironmentFields.Add("WebServer", GetWebServer());
 
             //  3. Detailed Web Site & STO Info - only when the IIS administration library is present.
-            IntPtr ptrLib = CommonMethods.LoadLibrary(System.Environment.GetEnvironmentVariable("SystemRoot") +
+            IntPtr ptrLib = LoadLibrary(Environment.GetEnvironmentVariable("SystemRoot") +
                         @"\system32\inetsrv\Microsoft.Web.Administration.dll");
 
             if (ptrLib != IntPtr.Zero)
             {
-                CommonMethods.FreeLibrary(ptrLib);
-                WebSiteMethods.WebsiteType type = WebSiteMethods.WebsiteType.Default;
-                pd.CustomEnvironmentFields.Add("DefaultWebSite", WebSiteMethods.GetWebSites(type));
+                FreeLibrary(ptrLib);
+                pd.CustomEnvironmentFields.Add("DefaultWebSite", WebSiteMethods.GetWebSites(WebSiteMethods.WebsiteType.Default));
   
                 // determine the Remaining non- default ("Other") Web Sites
-                WebSiteMethods.WebsiteType type2 = WebSiteMethods.WebsiteType.Other;
-                pd.CustomEnvironmentFields.Add("OtherWebSites", WebSiteMethods.GetWebSites(type2));
+                pd.CustomEnvironmentFields.Add("OtherWebSites", WebSiteMethods.GetWebSites(WebSiteMethods.WebsiteType.Other));
             }
             else
             {
@@ -106,30 +102,30 @@ namespace STOPEPPlugin
             const string BROWSER_KEY = @"Software\Clients\StartMenuInternet";
 
             //  Rule 1: If HKCU has values use them
-            RegistryKey webBrowserKeyUser = Registry.CurrentUser.OpenSubKey(BROWSER_KEY);
+            RegistryKey webBrowserKey = Registry.CurrentUser.OpenSubKey(BROWSER_KEY);
 
             //  Rule 2: Else if HKCU doesn't have values and it HKLM has values use it
-            if (webBrowserKeyUser == null || webBrowserKeyUser.SubKeyCount == 0)
+            if (webBrowserKey == null || webBrowserKey.SubKeyCount == 0)
             {
-                webBrowserKeyUser?.Close();
-                webBrowserKeyUser = Registry.LocalMachine.OpenSubKey(BROWSER_KEY);
+                webBrowserKey?.Close();
+                webBrowserKey = Registry.LocalMachine.OpenSubKey(BROWSER_KEY);
             }
 
             //  Rule 3: Else there is nothing to report, thus leave the field blank
-            if (webBrowserKeyUser != null && webBrowserKeyUser.SubKeyCount > 0)
+            if (webBrowserKey != null && webBrowserKey.SubKeyCount > 0)
             {
                 switch (checkType)
                 {
                     // Determine Default Browser from Application Value
                     case BrowserCheckType.Default:
-                        webBrowserValue = webBrowserKeyUser.GetValue("", "").ToString();
+                        webBrowserValue = webBrowserKey.GetValue("", "").ToString();
                         break;
                     // Determine List of Installed Browsers 
                     case BrowserCheckType.Installed:
-                        foreach (string keyName in webBrowserKeyUser.GetSubKeyNames())
+                        foreach (string keyName in webBrowserKey.GetSubKeyNames())
                         {
-                            string openCommandValue = keyName + @"\shell\open\command";
-                            RegistryKey openKey = webBrowserKeyUser.OpenSubKey(openCommandValue);
+                            string openCommandKey = keyName + @"\shell\open\command";
+                            RegistryKey openKey = webBrowserKey.OpenSubKey(openCommandKey);
                             if (openKey == null)
                             {
                                 continue;
@@ -145,7 +141,7 @@ namespace STOPEPPlugin
                         break;
                 }
             }
-            webBrowserKeyUser?.Close();
+            webBrowserKey?.Close();
             return webBrowserValue;
         }
 
