@@ -86,7 +86,7 @@ namespace STOPEPPlugin
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             info.AddValue(lastSentID, _lastSent);
-            info.AddValue(incidentsID, this._incidents);
+            info.AddValue(incidentsID, _incidents);
         }
 
         #endregion
@@ -122,7 +122,7 @@ namespace STOPEPPlugin
                 }
                 if (File.Exists(_alciFilePath))
                 {
-                    System.IO.Stream ioStream = File.Open(_alciFilePath, FileMode.Open);
+                    Stream ioStream = File.Open(_alciFilePath, FileMode.Open);
                     var serializer = new DataContractSerializer(typeof(AccumulatedLicenseCountInformation), knownTypes);
                     _alci = (AccumulatedLicenseCountInformation)serializer.ReadObject(ioStream);
                     ioStream.Close();
@@ -211,8 +211,7 @@ namespace STOPEPPlugin
 
                 // If this is the first upload, this means that we won't know how long
                 // it has been since the last credible upload
-                var empty = DateTime.MinValue;
-                if (!empty.Equals(_alci.LastSent))
+                if (!DateTime.MinValue.Equals(_alci.LastSent))
                 {
                     // Only send this if this is not the first send.
                     pd.ApplicationDataFields.Add("TimeSpan", span.ToString());
